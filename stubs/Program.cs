@@ -73,8 +73,9 @@ public static class Program
     /// </summary>
     public static string Frame(double seconds = 1d / 60)
     {
-        time += TimeSpan.FromSeconds(seconds);
-        Game.Update(new GameTime(time, TimeSpan.FromSeconds(seconds)));
+        var elapsed = TimeSpan.FromSeconds(seconds);
+        time += elapsed;
+        Game.Update(new GameTime(time, elapsed));
         Draw.SpriteBatch.Screen.Clear();
         Draw.SpriteBatch.Begin(SpriteSortMode.Deferred);
         Engine.Scene.Entities.RenderExcept();

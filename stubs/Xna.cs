@@ -16,7 +16,7 @@ namespace Microsoft.Xna.Framework.Input
 {
     public enum Keys { F7 = 118, F8 }
 
-    public enum Buttons { A = 4096, RightStick = 128 }
+    public enum Buttons { RightStick = 128 }
 }
 
 namespace Microsoft.Xna.Framework.Graphics

@@ -147,9 +147,7 @@ internal static class EntityCompressionRenderer
             return;
         }
 
-        var scale = CompressionMath.Scale(FriendsWineModule.ElapsedSeconds);
-        var width = scale.Width;
-        var height = scale.Height;
+        var (width, height) = CompressionMath.Scale(FriendsWineModule.ElapsedSeconds);
         ScaleVertices(vertices, start, end, width, height);
     }
 

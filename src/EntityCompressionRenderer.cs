@@ -35,7 +35,7 @@ internal static class EntityCompressionRenderer
         supported = DiscoverLayout();
         if (!supported)
         {
-            Logger.Log(LogLevel.Error, "FriendsWineModule", "FNA SpriteBatch vertex layout is unsupported; visual compression is disabled.");
+            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), "FNA SpriteBatch vertex layout is unsupported; visual compression is disabled.");
         }
 
         // The hook is installed even when the layout check fails; BeginEntity checks the supported
@@ -91,7 +91,7 @@ internal static class EntityCompressionRenderer
         var cursor = new ILCursor(il);
         if (!cursor.TryGotoNext(ins => ins.MatchCallvirt<Entity>("Render")))
         {
-            Logger.Log(LogLevel.Error, "FriendsWineModule", "Could not hook EntityList.RenderExcept; visual compression is disabled.");
+            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), "Could not hook EntityList.RenderExcept; visual compression is disabled.");
             supported = false;
             return;
         }

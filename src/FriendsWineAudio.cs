@@ -91,14 +91,14 @@ internal static class FriendsWineAudio
 
         if (!Everest.Content.TryGet(AssetPath, out var asset, false))
         {
-            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), "Missing audio asset: Audio/FriendsWine.wav");
+            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), $"Missing audio asset: {AssetPath}");
             return false;
         }
 
         waveData = asset.Data;
         if (waveData is null || waveData.Length == 0)
         {
-            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), "Empty audio asset: Audio/FriendsWine.wav");
+            Logger.Log(LogLevel.Error, nameof(FriendsWineModule), $"Empty audio asset: {AssetPath}");
             return false;
         }
 

@@ -53,7 +53,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void Begin(SpriteSortMode sortMode)
         {
             this.sortMode = sortMode;
-            numSprites = 0;
         }
 
         public void Draw(float x, float y, float width, float height)
